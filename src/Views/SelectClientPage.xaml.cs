@@ -1,0 +1,10 @@
+namespace Draberia.Views
+{
+    public partial class SelectClientPage
+    {
+        public SelectClientPage()
+        {
+            InitializeComponent();
+        }
+    }
+}
