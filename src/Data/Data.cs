@@ -361,6 +361,16 @@ namespace Draberia.Data
         public IList<ScriptInfoResourceData> Resources { get; set; }
     }
 
+    public class ScriptInfoResourceData
+    {
+        [JsonProperty(PropertyName = "id")]
+        public string Id { get; set; }
+        [JsonProperty(PropertyName = "name")]
+        public string Name { get; set; }
+        [JsonProperty(PropertyName = "sha256")]
+        public string Sha256 { get; set; }
+    }
+
     public class ScriptData
     {
         public ScriptData(string clientId, string suffixName, string hash, string content)
@@ -441,6 +451,19 @@ namespace Draberia.Data
         public SecureString Password { get; set; }
         public string LastClientName { get; set; }
         public ObservableCollection<ClientData> Clients { get; set; }
+    }
+
+    /// <summary>
+    /// The settings file: the password and each client's secrets are stored encrypted.
+    /// </summary>
+    internal class SettingsDataEncrypted
+    {
+        [JsonProperty(PropertyName = "password")]
+        public string Password { get; set; }
+        [JsonProperty(PropertyName = "last_client_name")]
+        public string LastClientName { get; set; }
+        [JsonProperty(PropertyName = "clients")]
+        public List<ClientDataEncrypted> Clients { get; set; } = new List<ClientDataEncrypted>();
     }
 
     internal class ClientData : ObservableObject
@@ -681,6 +704,24 @@ namespace Draberia.Data
 
         [JsonProperty("packages")]
         public Package[] Packages { get; set; }
+    }
+
+    public class Package
+    {
+        [JsonProperty("name")]
+        public string Name { get; set; }
+
+        [JsonProperty("semver")]
+        public string Semver { get; set; }
+
+        [JsonProperty("channel")]
+        public string Channel { get; set; }
+
+        /// <summary>
+        /// Keyed by the SHA-256 of each file.
+        /// </summary>
+        [JsonProperty("files")]
+        public Dictionary<string, FileHash> Files { get; set; }
     }
 
     public class UpdateResponse

@@ -128,12 +128,12 @@ namespace Draberia.ViewModels
 
         private void ExecuteFindMoreCommand(string parameter)
         {
-            ("https:////blog.vendor.example/detections/" + parameter.Replace('.', '-') + "/").OpenURL();
+            ("https://blog.vendor.example/detections/" + parameter.Replace('.', '-') + "/").OpenURL();
         }
 
         private void ExecuteCheckHashCommand(string parameter)
         {
-           ("https:////www.virustotal.com/gui/file/" + parameter + "/detection").OpenURL();
+           ("https://www.virustotal.com/gui/file/" + parameter + "/detection").OpenURL();
         }
 
         /// <summary>

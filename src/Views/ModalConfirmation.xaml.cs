@@ -1,0 +1,10 @@
+namespace Draberia.Views
+{
+    public partial class ModalConfirmation
+    {
+        public ModalConfirmation()
+        {
+            InitializeComponent();
+        }
+    }
+}

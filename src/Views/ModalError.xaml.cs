@@ -1,0 +1,10 @@
+namespace Draberia.Views
+{
+    public partial class ModalError
+    {
+        public ModalError()
+        {
+            InitializeComponent();
+        }
+    }
+}
