@@ -266,7 +266,7 @@ static IResult Errors(int code, string message) =>
 static X509Certificate2 CreateCertificate()
 {
     using var key = RSA.Create(2048);
-    var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+    var request = new CertificateRequest($"CN=localhost, OU=API stand-in {Guid.NewGuid():N}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
     var names = new SubjectAlternativeNameBuilder();
     names.AddDnsName("localhost");
     names.AddIpAddress(IPAddress.Loopback);
