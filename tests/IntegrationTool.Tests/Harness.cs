@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Draberia.Data;
 using Draberia.Enums;
 using Draberia.Events;
@@ -112,16 +113,19 @@ namespace IntegrationTool.Tests
         private class SerialContext : SynchronizationContext
         {
             private static readonly object _gate = new object();
+            private static Task _last = Task.CompletedTask;
 
-            public override void Post(SendOrPostCallback callback, object state) =>
-                ThreadPool.QueueUserWorkItem(_ =>
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                lock (_gate)
                 {
-                    lock (_gate)
+                    _last = _last.ContinueWith(_ =>
                     {
                         SetSynchronizationContext(this);
                         callback(state);
-                    }
-                });
+                    });
+                }
+            }
         }
     }
 
