@@ -29,7 +29,7 @@ namespace IntegrationTool.Tests
         internal const string Secret = "SecretSecretSecretSecretSecretSecret0001";
         internal static readonly string ApiServer = Environment.GetEnvironmentVariable("API_SERVER") ?? "localhost:44321";
 
-        internal readonly ILogger Log = new LoggerConfiguration().WriteTo.File("/tmp/test.log").CreateLogger();
+        internal readonly ILogger Log = new LoggerConfiguration().CreateLogger();
         internal readonly Syslog Syslog = new Syslog();
         internal readonly EventAggregator EventAggregator = new EventAggregator();
         internal readonly RecordingDialogService Dialogs = new RecordingDialogService();
