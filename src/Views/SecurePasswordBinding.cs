@@ -10,9 +10,13 @@ namespace Draberia.Views
     /// </summary>
     public static class SecurePasswordBinding
     {
+        /// <summary>
+        /// The default is an empty string rather than null, so that a view model's first null
+        /// still counts as a change and hooks the box.
+        /// </summary>
         public static readonly DependencyProperty PasswordProperty = DependencyProperty.RegisterAttached(
             "Password", typeof(SecureString), typeof(SecurePasswordBinding),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnPasswordChanged));
+            new FrameworkPropertyMetadata(new SecureString(), FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnPasswordChanged));
 
         private static bool _isUpdating;
 

@@ -18,6 +18,8 @@ namespace IntegrationTool.Tests
         public void FirstRunSavesThePasswordEncrypted()
         {
             var harness = new Harness();
+            Assert.Null(harness.Settings.Settings.Password);
+            Assert.Empty(harness.Settings.Settings.Clients);
             var mainWindow = harness.CreateMainWindow();
             harness.EventAggregator.Publish(new PageChangedEvent(PageType.FirstRun));
             var firstRun = (FirstRunPageViewModel)mainWindow.CurrentView;

@@ -31,6 +31,9 @@ namespace IntegrationTool.Tests
 
             File.WriteAllText(Path.Combine(updates, "ValleNex-0.9.0.zip"), "old installer");
             Assert.Null(await service.CheckForUpdates());
+
+            // A server that can't be reached is logged and gives no update.
+            Assert.Null(await new UpdateService(harness.Log, "localhost:1").CheckForUpdates());
         }
 
         [Fact]
