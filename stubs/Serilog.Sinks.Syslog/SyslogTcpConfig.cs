@@ -1,0 +1,13 @@
+// Part of the stand-in for the Serilog.Sinks.Syslog package, which the registry does not serve:
+// only the members that src/Logging/Syslog.cs calls.
+
+namespace Serilog.Sinks.Syslog
+{
+    public class SyslogTcpConfig
+    {
+        public string Host { get; set; }
+        public int Port { get; set; }
+        public LocalFormatter Formatter { get; set; }
+        public MessageFramer Framer { get; set; }
+    }
+}
