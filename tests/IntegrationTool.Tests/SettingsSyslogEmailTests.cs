@@ -28,7 +28,7 @@ namespace IntegrationTool.Tests
             var harness = new Harness();
             harness.AddClient();
             var mainWindow = harness.CreateMainWindow();
-            using (var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)) { Client = { ReceiveTimeout = 10000 } })
             {
                 var settings = OpenSettings(harness, mainWindow);
                 settings.IsUseProxyServer = true;
@@ -90,7 +90,7 @@ namespace IntegrationTool.Tests
         public void SyslogGetsTheTestMessageAndTheLogin()
         {
             var harness = new Harness();
-            using (var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)) { Client = { ReceiveTimeout = 10000 } })
             {
                 var client = harness.AddClient();
                 client.SyslogServer = "127.0.0.1";

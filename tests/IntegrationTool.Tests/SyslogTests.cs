@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
 using Draberia.Enums;
 using Draberia.Logging;
 using Xunit;
@@ -11,16 +10,18 @@ namespace IntegrationTool.Tests
     public class SyslogTests
     {
         [Fact]
-        public async Task DeliversTheCefLineOverUdp()
+        public void DeliversTheCefLineOverUdp()
         {
             using (var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {
+                listener.Client.ReceiveTimeout = 10000;
+                var remote = new IPEndPoint(IPAddress.Any, 0);
                 var syslog = new Syslog();
                 var logger = syslog.CreateLogger("127.0.0.1", ((IPEndPoint)listener.Client.LocalEndPoint).Port, Protocol.UDP);
                 Assert.Same(logger, syslog.Logger);
                 logger.Information("1000|User Logged In|5|suser=abc outcome=success");
 
-                var received = Encoding.UTF8.GetString((await listener.ReceiveAsync()).Buffer);
+                var received = Encoding.UTF8.GetString(listener.Receive(ref remote));
                 Assert.StartsWith("<134>", received);
                 Assert.Contains("CEF:0|Draberia|ValleNex|Version: ", received);
                 Assert.EndsWith("|1000|User Logged In|5|suser=abc outcome=success", received);
@@ -28,7 +29,7 @@ namespace IntegrationTool.Tests
         }
 
         [Fact]
-        public async Task DeliversCrlfFramedLinesOverTcp()
+        public void DeliversCrlfFramedLinesOverTcp()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -37,10 +38,12 @@ namespace IntegrationTool.Tests
                 var logger = new Syslog().CreateLogger("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, Protocol.TCP, false);
                 logger.Warning("1002|User Authentication Failed|7|suser=abc outcome=failure");
 
-                using (var client = await listener.AcceptTcpClientAsync())
+                Assert.True(listener.Pending());
+                using (var client = listener.AcceptTcpClient())
                 {
+                    client.ReceiveTimeout = 10000;
                     var buffer = new byte[4096];
-                    int read = await client.GetStream().ReadAsync(buffer, 0, buffer.Length);
+                    int read = client.GetStream().Read(buffer, 0, buffer.Length);
                     var received = Encoding.UTF8.GetString(buffer, 0, read);
                     Assert.StartsWith("<132>", received);
                     Assert.EndsWith("|1002|User Authentication Failed|7|suser=abc outcome=failure\r\n", received);
