@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Draberia.Data;
 using Draberia.Enums;
 using Draberia.Events;
 using Draberia.Extensions;

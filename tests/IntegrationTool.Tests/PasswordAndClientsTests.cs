@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using Draberia.Data;
 using Draberia.Enums;
 using Draberia.Events;
 using Draberia.Extensions;
