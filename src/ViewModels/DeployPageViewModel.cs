@@ -48,6 +48,7 @@ namespace Draberia.ViewModels
         private readonly Collection<Guid> _callBacksCleanupCollection = new Collection<Guid>();
         private readonly CancellationTokenSource _cancellation = new CancellationTokenSource();
         private readonly object _outputLock = new object();
+        private readonly object _scriptsLock = new object();
         private readonly HttpClient _httpClient = new HttpClient();
         private AccessData _accessData;
         private Dictionary<string, ScriptData> _scripts;
@@ -374,6 +375,8 @@ namespace Draberia.ViewModels
         private void LoadResources()
         {
             IsIdle = false;
+            // Followed rows stay in place of their reloaded copies, so each host keeps one follower.
+            var followed = Resources.Where(x => !x.IsAvailable || x.ScanStatus == StatusType.Scheduled).ToList();
             Resources.Clear();
             WriteOutput(null, "Loading hosts");
             BackgroundWorker worker = new BackgroundWorker { WorkerReportsProgress = true };
@@ -415,8 +418,9 @@ namespace Draberia.ViewModels
             {
                 if (e.UserState is ResourceData resource)
                 {
-                    Resources.Add(resource);
-                    if (resource.ScanStatus == StatusType.Scheduled)
+                    var kept = followed.FirstOrDefault(x => x.DeviceId == resource.DeviceId);
+                    Resources.Add(kept ?? resource);
+                    if (kept == null && resource.ScanStatus == StatusType.Scheduled)
                     {
                         Task.Run(() => FollowScan(resource));
                     }
@@ -511,62 +515,71 @@ namespace Draberia.ViewModels
 
         /// <summary>
         /// Makes sure each embedded script is on the server under its name: uploaded when missing,
-        /// deleted and uploaded when its SHA-256 differs. The scripts are kept by suffix.
+        /// deleted and uploaded when its SHA-256 differs. The scripts are kept by suffix and made
+        /// ready once per page, under one lock, so hosts followed at once do not race on them.
         /// </summary>
         private bool EnsureScripts()
         {
-            var scripts = new Dictionary<string, ScriptData>();
-            try
+            lock (_scriptsLock)
             {
-                foreach (string resourceName in _embeddedResourceService.GetResourceNamesByExtension(".ps1"))
+                if (_scripts != null)
                 {
-                    string suffix = "_" + Path.GetFileNameWithoutExtension(resourceName).Split('.').Last();
-                    string content = _embeddedResourceService.GetResourceContent(resourceName, _clientData.UseSignedScript);
-                    var script = new ScriptData(_accessData.ClientId, suffix, Sha256(content), content);
-
-                    List<string> ids = Get<ResourcesIdsData>($"/real-time-response/queries/scripts/v1?filter=name:'{script.ScriptName}'")?.Resources ?? new List<string>();
-                    if (ids.Count > 0)
-                    {
-                        var info = Get<ScriptInfoData>("/real-time-response/entities/scripts/v1?" + IdsQuery(ids))?.Resources?.FirstOrDefault();
-                        script.Id = info?.Id;
-                        script.UploadToServer = !string.Equals(info?.Sha256, script.Hash, StringComparison.OrdinalIgnoreCase);
-                        script.DeleteFromServer = script.UploadToServer;
-                    }
-
-                    if (script.DeleteFromServer)
-                    {
-                        WriteOutput(null, $"Deleting the outdated script {script.ScriptName}");
-                        Send(HttpMethod.Delete, "/real-time-response/entities/scripts/v1?" + IdsQuery(ids), null);
-                    }
-
-                    if (script.UploadToServer)
-                    {
-                        WriteOutput(null, $"Uploading the script {script.ScriptName}");
-                        var form = new MultipartFormDataContent
-                        {
-                            { new StringContent(script.ScriptName), "name" },
-                            { new StringContent(script.Content), "content" },
-                            { new StringContent("private"), "permission_type" }
-                        };
-                        var result = JsonConvert.DeserializeObject<PostResultData>(Send(HttpMethod.Post, "/real-time-response/entities/scripts/v1", form));
-                        if (result?.Errors?.Count > 0)
-                        {
-                            throw new InvalidOperationException(result.Errors[0].Message);
-                        }
-                    }
-
-                    scripts[suffix] = script;
+                    return true;
                 }
-            }
-            catch (Exception ex)
-            {
-                _log.Error(ex, "Could not upload the scan scripts.");
-                WriteOutput(null, "Could not upload the scan scripts: " + ex.Message);
-                return false;
-            }
 
-            _scripts = scripts;
-            return true;
+                var scripts = new Dictionary<string, ScriptData>();
+                try
+                {
+                    foreach (string resourceName in _embeddedResourceService.GetResourceNamesByExtension(".ps1"))
+                    {
+                        string suffix = "_" + Path.GetFileNameWithoutExtension(resourceName).Split('.').Last();
+                        string content = _embeddedResourceService.GetResourceContent(resourceName, _clientData.UseSignedScript);
+                        var script = new ScriptData(_accessData.ClientId, suffix, Sha256(content), content);
+
+                        List<string> ids = Get<ResourcesIdsData>($"/real-time-response/queries/scripts/v1?filter=name:'{script.ScriptName}'")?.Resources ?? new List<string>();
+                        if (ids.Count > 0)
+                        {
+                            var info = Get<ScriptInfoData>("/real-time-response/entities/scripts/v1?" + IdsQuery(ids))?.Resources?.FirstOrDefault();
+                            script.Id = info?.Id;
+                            script.UploadToServer = !string.Equals(info?.Sha256, script.Hash, StringComparison.OrdinalIgnoreCase);
+                            script.DeleteFromServer = script.UploadToServer;
+                        }
+
+                        if (script.DeleteFromServer)
+                        {
+                            WriteOutput(null, $"Deleting the outdated script {script.ScriptName}");
+                            Send(HttpMethod.Delete, "/real-time-response/entities/scripts/v1?" + IdsQuery(ids), null);
+                        }
+
+                        if (script.UploadToServer)
+                        {
+                            WriteOutput(null, $"Uploading the script {script.ScriptName}");
+                            var form = new MultipartFormDataContent
+                            {
+                                { new StringContent(script.ScriptName), "name" },
+                                { new StringContent(script.Content), "content" },
+                                { new StringContent("private"), "permission_type" }
+                            };
+                            var result = JsonConvert.DeserializeObject<PostResultData>(Send(HttpMethod.Post, "/real-time-response/entities/scripts/v1", form));
+                            if (result?.Errors?.Count > 0)
+                            {
+                                throw new InvalidOperationException(result.Errors[0].Message);
+                            }
+                        }
+
+                        scripts[suffix] = script;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _log.Error(ex, "Could not upload the scan scripts.");
+                    WriteOutput(null, "Could not upload the scan scripts: " + ex.Message);
+                    return false;
+                }
+
+                _scripts = scripts;
+                return true;
+            }
         }
 
         /// <summary>

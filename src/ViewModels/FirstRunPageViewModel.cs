@@ -77,8 +77,8 @@ namespace Draberia.ViewModels
             {
                 if (propertyName == nameof(Password))
                 {
-                    // An empty or null password yields no error and leaves the flag at its last
-                    // value.
+                    // An empty or null password yields no error but clears the flag.
+                    _isValidPassword = false;
                     if (Password?.Length > 0)
                     {
                         _isValidPassword = ValidatePassword(Password);
@@ -91,6 +91,7 @@ namespace Draberia.ViewModels
 
                 if (propertyName == nameof(ConfirmPassword))
                 {
+                    _isValidConfirmPassword = false;
                     if (ConfirmPassword?.Length > 0)
                     {
                         // Length below 8 is reported with the same mismatch message as a real

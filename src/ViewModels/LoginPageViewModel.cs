@@ -72,6 +72,7 @@ namespace Draberia.ViewModels
             {
                 if (propertyName == nameof(Password))
                 {
+                    _isValidPassword = false;
                     if (Password?.Length > 0)
                     {
                         // Only length is checked here, at least 8 characters; the real comparison

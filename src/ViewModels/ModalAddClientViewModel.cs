@@ -126,7 +126,7 @@ namespace Draberia.ViewModels
                         // Names are compared without regard to case, so "Acme" and "acme"
                         // conflict.
                         _isValidClientName = _settingsService.Settings.Clients.FirstOrDefault(x =>
-                            x.ClientName.Equals(_clientName, StringComparison.OrdinalIgnoreCase)) == null;
+                            string.Equals(x.ClientName, _clientName, StringComparison.OrdinalIgnoreCase)) == null;
                         if (!_isValidClientName)
                         {
                             return "Client Name is already in use";

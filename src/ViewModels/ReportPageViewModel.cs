@@ -71,8 +71,8 @@ namespace Draberia.ViewModels
             {
                 // Subtract gives a negative span when the end time is earlier than the start time.
                 TimeSpan span = ReportData.ScanData.SourceDetails.ScanEndTime.Subtract(ReportData.ScanData.SourceDetails.ScanStartTime);
-                // Days are dropped: a scan of 1 day 2 hours 3 minutes shows as "2h 3m 0s".
-                return $"{span.Hours}h {span.Minutes}m {span.Seconds}s";
+                // Hours are counted in total: a scan of 1 day 2 hours 3 minutes shows as "26h 3m 0s".
+                return $"{(int)span.TotalHours}h {span.Minutes}m {span.Seconds}s";
             }
         }
 

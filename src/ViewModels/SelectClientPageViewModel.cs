@@ -302,7 +302,7 @@ namespace Draberia.ViewModels
                     return;
                 }
 
-                if (_selectedClient == null)
+                if (_selectedClient == null || !Clients.Contains(_selectedClient))
                 {
                     SelectedClient = Clients.FirstOrDefault();
                 }

@@ -70,7 +70,7 @@ namespace IntegrationTool.Tests
             Assert.Contains("WS-ONLINE: Scan failed: The license could not be activated", deploy.Output);
             Assert.False(online.IsMbbrScanTaskStarted);
 
-            // The server now holds the same scripts (same SHA-256), so nothing is uploaded again.
+            // The scripts are ready for this page, so nothing is uploaded again.
             deploy.Output = null;
             deploy.ScanCommand.Execute(null);
             Harness.WaitUntil(() => deploy.Output?.Contains("WS-ONLINE: Scan failed") == true);
@@ -85,9 +85,10 @@ namespace IntegrationTool.Tests
             Assert.True(offline.OfflineQueued);
             Assert.NotNull(offline.OfflineQueuedExpiration);
 
+            // The followed row stays in place of its reloaded copy, so no second follower starts.
             deploy.RefreshCommand.Execute(null);
-            Harness.WaitUntil(() => deploy.IsIdle && deploy.Resources.Count == 3 && !deploy.Resources.Contains(offline));
-            offline = deploy.Resources.Single(x => x.HostName == "WS-OFFLINE");
+            Harness.WaitUntil(() => deploy.IsIdle && deploy.Resources.Count == 3);
+            Assert.Same(offline, deploy.Resources.Single(x => x.HostName == "WS-OFFLINE"));
             Assert.Equal(StatusType.Scheduled, offline.ScanStatus);
             Assert.True(offline.OfflineQueued);
 

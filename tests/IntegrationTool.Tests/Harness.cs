@@ -101,7 +101,7 @@ namespace IntegrationTool.Tests
         internal static string ReportJson(DateTime start) => $@"{{
   ""applicationVersion"": ""4.6.0"", ""dbSDKUpdatePackageVersion"": ""1.0.900"", ""detectionDateTime"": ""{start.AddMinutes(3):s}"",
   ""loggedOnUserName"": ""alice"", ""os"": ""Windows 10"", ""threatsDetected"": 2,
-  ""sourceDetails"": {{ ""objectsScanned"": 1500, ""scanStartTime"": ""{start:s}"", ""scanEndTime"": ""{start.AddHours(1).AddMinutes(2).AddSeconds(3):s}"", ""scanOptions"": {{ ""scanType"": ""threat"" }} }},
+  ""sourceDetails"": {{ ""objectsScanned"": 1500, ""scanStartTime"": ""{start:s}"", ""scanEndTime"": ""{start.AddDays(1).AddHours(1).AddMinutes(2).AddSeconds(3):s}"", ""scanOptions"": {{ ""scanType"": ""threat"" }} }},
   ""threats"": [
     {{ ""threatName"": ""Trojan.Agent"", ""mainTrace"": {{ ""cleanAction"": ""quarantine"", ""cleanResult"": ""ok"", ""cleanTime"": ""{start.AddMinutes(5):s}"",
        ""objectType"": ""file"", ""objectPath"": ""C:\\Users\\alice\\a, \""b\"".exe"", ""objectMD5"": ""md5a"", ""objectSha256"": ""sha256a"" }} }},

@@ -35,6 +35,18 @@ namespace IntegrationTool.Tests
             Assert.Null(firstRun[nameof(firstRun.Password)]);
             Assert.Null(firstRun[nameof(firstRun.ConfirmPassword)]);
             Assert.True(firstRun.ContinueCommand.CanExecute(null));
+
+            // Each emptied box clears its flag.
+            firstRun.ConfirmPassword = string.Empty.ToSecureString();
+            Assert.Null(firstRun[nameof(firstRun.ConfirmPassword)]);
+            Assert.False(firstRun.ContinueCommand.CanExecute(null));
+            firstRun.ConfirmPassword = Password.ToSecureString();
+            Assert.Null(firstRun[nameof(firstRun.ConfirmPassword)]);
+            firstRun.Password = string.Empty.ToSecureString();
+            Assert.Null(firstRun[nameof(firstRun.Password)]);
+            Assert.False(firstRun.ContinueCommand.CanExecute(null));
+            firstRun.Password = Password.ToSecureString();
+            Assert.Null(firstRun[nameof(firstRun.Password)]);
             firstRun.ContinueCommand.Execute(null);
 
             Assert.IsType<SelectClientPageViewModel>(mainWindow.CurrentView);
@@ -58,6 +70,9 @@ namespace IntegrationTool.Tests
             login.LoginCommand.Execute(null);
             Assert.Equal("The password you entered is incorrect, please try again.", login.Status);
             Assert.Same(login, mainWindow.CurrentView);
+            login.Password = string.Empty.ToSecureString();
+            Assert.Null(login[nameof(login.Password)]);
+            Assert.False(login.LoginCommand.CanExecute(null));
 
             login.Password = Password.ToSecureString();
             login.LoginCommand.Execute(null);
@@ -116,9 +131,30 @@ namespace IntegrationTool.Tests
             Assert.Equal("Acme Europe", new SettingsService(harness.Log).Settings.Clients.Single().ClientName);
             Assert.Same(clients.SelectedClient, clients.Clients.Single());
 
+            // A nameless client, which OK accepts, leaves the name check working.
+            clients.AddCommand.Execute(null);
+            var nameless = (ModalAddClientViewModel)mainWindow.Modal;
+            nameless.ClientId = Harness.ClientId;
+            nameless.Secret = Harness.Secret.ToSecureString();
+            nameless.OkCommand.Execute(null);
+            clients.AddCommand.Execute(null);
+            var named = (ModalAddClientViewModel)mainWindow.Modal;
+            named.ClientName = "Acme Asia";
+            Assert.Null(named[nameof(named.ClientName)]);
+            named.CancelCommand.Execute(null);
+
+            // The client deleted while chosen on the select-client page gives way to the first left.
+            harness.EventAggregator.Publish(new PageChangedEvent(PageType.SelectClient));
+            var select = (SelectClientPageViewModel)mainWindow.CurrentView;
+            select.SelectedClient = clients.SelectedClient;
+            select.ManageCommand.Execute(null);
+            clients = (ClientsPageViewModel)mainWindow.CurrentView;
+            clients.SelectedClient = select.SelectedClient;
             clients.DeleteCommand.Execute(clients.SelectedClient);
             ((ModalConfirmationViewModel)mainWindow.Modal).YesCommand.Execute(null);
-            Assert.Empty(new SettingsService(harness.Log).Settings.Clients);
+            Assert.Null(new SettingsService(harness.Log).Settings.Clients.Single().ClientName);
+            clients.BackCommand.Execute(null);
+            Assert.Same(clients.Clients.Single(), select.SelectedClient);
         }
 
         [Fact]

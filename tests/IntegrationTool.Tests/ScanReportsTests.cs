@@ -50,7 +50,7 @@ namespace IntegrationTool.Tests
             window.OpenReportCommand.Execute(null);
             var page = Assert.IsType<ReportPageViewModel>(window.Modal);
             Assert.Equal("Scan Report for WS-02", window.WindowTitle);
-            Assert.Equal("1h 2m 3s", page.Duration);
+            Assert.Equal("25h 2m 3s", page.Duration);
             Assert.Equal(page.ReportData.ScanData.DetectionDateTime, page.ReportData.ScanData.Threats[1].MainTrace.CleanTime);
             Assert.Equal(Newer.AddMinutes(5), page.ReportData.ScanData.Threats[0].MainTrace.CleanTime);
 
