@@ -166,7 +166,7 @@ namespace Draberia.ViewModels
 
             // The leading "." means the symbol must follow some other character, so a symbol in
             // first position alone does not match.
-            if (!Regex.Match(stringPassword, ".[!,@,#,$,%,^,&,*,?,_,~,-,£,(,)]", RegexOptions.ECMAScript).Success)
+            if (!Regex.Match(stringPassword, ".[!,@,#,$,%,^,&,*,?,_,~,\\-,£,(,)]", RegexOptions.ECMAScript).Success)
             {
                 return false;
             }

@@ -29,6 +29,8 @@ namespace IntegrationTool.Tests
             Assert.NotNull(firstRun[nameof(firstRun.Password)]);
             Assert.Null(firstRun[nameof(firstRun.ConfirmPassword)]);
             Assert.False(firstRun.ContinueCommand.CanExecute(null));
+            firstRun.Password = "Kestrel-2049".ToSecureString();
+            Assert.Null(firstRun[nameof(firstRun.Password)]);
 
             firstRun.Password = Password.ToSecureString();
             firstRun.ConfirmPassword = Password.ToSecureString();
