@@ -637,7 +637,7 @@ namespace Draberia.ViewModels
         {
             try
             {
-                if (_scripts == null && !EnsureScripts())
+                if (!EnsureScripts())
                 {
                     Fail(resource, "The scan scripts could not be made ready on the server.");
                     return;
