@@ -314,6 +314,7 @@ namespace Draberia.ViewModels
             catch (Exception ex)
             {
                 _log.Error(ex, "Could not save CSV file: " + path);
+                _eventAggregator.Publish(new ModalOpenEvent(new ModalErrorViewModel(_eventAggregator, "Error", "Could not save the CSV file. Please check the log file.")));
             }
         }
 

@@ -119,6 +119,7 @@ namespace Draberia.ViewModels
             {
                 if (propertyName == nameof(ClientName))
                 {
+                    _isValidClientName = true;
                     // The client's own starting name is excluded so editing without renaming is
                     // not flagged as a duplicate.
                     if (ClientName?.Length > 0 && ClientName != _initialClientName)
@@ -136,10 +137,11 @@ namespace Draberia.ViewModels
 
                 if (propertyName == nameof(ClientId))
                 {
+                    _isValidClientId = false;
                     if (ClientId?.Length > 0)
                     {
                         // ID must be exactly 32 characters and secret exactly 40; empty input
-                        // leaves the flags unchanged.
+                        // shows no error but clears the flags.
                         _isValidClientId = ClientId?.Length == 32;
                         if (!_isValidClientId)
                         {
@@ -150,6 +152,7 @@ namespace Draberia.ViewModels
 
                 if (propertyName == nameof(Secret))
                 {
+                    _isValidSecret = false;
                     if (Secret?.Length > 0)
                     {
                         _isValidSecret = Secret?.Length == 40;

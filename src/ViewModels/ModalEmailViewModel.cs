@@ -223,10 +223,10 @@ namespace Draberia.ViewModels
 			{
 				if (CreateArchive(out var attachment))
 				{
-					// EmailPort.Value throws if no port is stored; the exception is thrown inside
-					// the task and surfaces at the await.
+					// A missing port is passed as 0, which the SMTP client refuses, so the send
+					// reports failure.
 					if (_emailService.SendEmail(_clientData.EmailServer,
-						_clientData.EmailPort.Value,
+						_clientData.EmailPort ?? 0,
 						_clientData.EmailSsl,
 						_clientData.EmailUsername,
 						_clientData.EmailPassword,

@@ -150,9 +150,12 @@ namespace Draberia.ViewModels
             {
                 string path = _dialogService.SaveFile("CSV Files|*.csv", "Please select the destination CSV file", 
                                                       Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), fileName);
+                if (path == null)
+                {
+                    return;
+                }
 
-                // Write failures are logged and not shown, so the user gets no message when the
-                // save fails.
+                // Write failures are logged and shown to the user.
                 try
                 {
                     // save file content
@@ -161,6 +164,7 @@ namespace Draberia.ViewModels
                 catch (Exception ex)
                 {
                     _log.Error(ex, "Could not save CSV file: " + path);
+                    _eventAggregator.Publish(new ModalOpenEvent(new ModalErrorViewModel(_eventAggregator, "Error", "Could not save the CSV file. Please check the log file.")));
                 }
             }
         }

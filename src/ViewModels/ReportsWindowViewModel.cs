@@ -337,8 +337,9 @@ namespace Draberia.ViewModels
 
             if (item is ReportData reportData)
             {
-                // These Contains calls depend on _searchTerm, HostName, ClientName and ScanType
-                // not being null; ClientName is null for reports whose client is not in settings.
+                // The Contains extension counts a null or blank field as no match and a null or
+                // blank search term as a match; ClientName is null for reports whose client is not
+                // in settings.
                 if (reportData.HostName.Contains(_searchTerm, StringComparison.InvariantCultureIgnoreCase))
                 {
                     show = true;

@@ -252,9 +252,9 @@ namespace Draberia.ViewModels
                 string url = Uri.EscapeUriString($"https://{SelectedClient.Server}/oauth2/token");
                 _log.Information($"POST: {url}");
 
-                // The ID and the secret go into the form body unencoded, so characters such as '&'
-                // or '=' in them would change the fields that are sent.
-                var content = new StringContent($"client_id={SelectedClient.ClientId}&client_secret={SelectedClient.Secret.ToUnsecureString()}", Encoding.UTF8, 
+                // The ID and the secret are form-encoded, so characters such as '+', '&' or '=' in
+                // them reach the server unchanged.
+                var content = new StringContent($"client_id={Uri.EscapeDataString(SelectedClient.ClientId)}&client_secret={Uri.EscapeDataString(SelectedClient.Secret.ToUnsecureString())}", Encoding.UTF8, 
                                                 "application/x-www-form-urlencoded");
 
                 // .Result blocks, which is only acceptable here because every caller runs off the

@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using Draberia.Enums;
 using Draberia.Events;
 using Draberia.Extensions;
+using Draberia.ViewModels;
 using Xunit;
 
 namespace IntegrationTool.Tests
@@ -43,10 +44,13 @@ namespace IntegrationTool.Tests
             harness.Dialogs.SaveResult = Path.GetTempFileName();
             deploy.ExportDetectionsCommand.Execute(null);
             Assert.Equal(4, File.ReadAllLines(harness.Dialogs.SaveResult).Length);
+            harness.Dialogs.SaveResult = Path.Combine(harness.Dialogs.SaveResult, "unwritable.csv");
+            deploy.ExportDetectionsCommand.Execute(null);
+            ((ModalErrorViewModel)mainWindow.Modal).OkCommand.Execute(null);
 
             harness.EventAggregator.Subscribe<OpenReportEvent>(e => harness.Dialogs.Calls.Add("OpenReportEvent:" + e.Value.HostName));
             deploy.OpenReportCommand.Execute(online);
-            Assert.Equal(new[] { "OpenReportsWindow", "OpenReportEvent:WS-ONLINE" }, harness.Dialogs.Calls.Skip(1));
+            Assert.Equal(new[] { "OpenReportsWindow", "OpenReportEvent:WS-ONLINE" }, harness.Dialogs.Calls.Skip(2));
 
             mainWindow.ChangeClientCommand.Execute(null);
         }

@@ -26,7 +26,7 @@ namespace IntegrationTool.Tests
     internal class Harness
     {
         internal const string ClientId = "0123456789abcdef0123456789abcdef";
-        internal const string Secret = "SecretSecretSecretSecretSecretSecret0001";
+        internal const string Secret = "Secret+Secret=Secret&Secret/Secret/+0001";
         internal static readonly string ApiServer = Environment.GetEnvironmentVariable("API_SERVER") ?? "localhost:44321";
 
         internal readonly ILogger Log = new LoggerConfiguration().CreateLogger();

@@ -107,6 +107,16 @@ namespace IntegrationTool.Tests
             Assert.False(add.OkCommand.CanExecute(null));
             add.ClientId = Harness.ClientId;
             Assert.Null(add[nameof(add.ClientName)] ?? add[nameof(add.ClientId)] ?? add[nameof(add.Secret)]);
+            // A valid ID or secret that is then cleared no longer counts.
+            add.ClientId = string.Empty;
+            Assert.Null(add[nameof(add.ClientId)]);
+            Assert.False(add.OkCommand.CanExecute(null));
+            add.ClientId = Harness.ClientId;
+            add.Secret = string.Empty.ToSecureString();
+            Assert.Null(add[nameof(add.ClientId)] ?? add[nameof(add.Secret)]);
+            Assert.False(add.OkCommand.CanExecute(null));
+            add.Secret = Harness.Secret.ToSecureString();
+            Assert.Null(add[nameof(add.Secret)]);
             add.OkCommand.Execute(null);
             Assert.False(mainWindow.IsModalDisplayed);
 
@@ -127,6 +137,12 @@ namespace IntegrationTool.Tests
             clients.SelectedClient = clients.Clients.Single();
             clients.EditCommand.Execute(clients.SelectedClient);
             var edit = (ModalAddClientViewModel)mainWindow.Modal;
+            // A name in use that is typed and then put back to the original is accepted again.
+            edit.ClientName = "ACME";
+            Assert.Equal("Client Name is already in use", edit[nameof(edit.ClientName)]);
+            edit.ClientName = "Acme";
+            Assert.Null(edit[nameof(edit.ClientName)] ?? edit[nameof(edit.ClientId)] ?? edit[nameof(edit.Secret)]);
+            Assert.True(edit.OkCommand.CanExecute(null));
             edit.ClientName = "Acme Europe";
             Assert.Null(edit[nameof(edit.ClientName)] ?? edit[nameof(edit.ClientId)] ?? edit[nameof(edit.Secret)]);
             edit.OkCommand.Execute(null);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Draberia.Data;
+using Draberia.Events;
 using Draberia.ViewModels;
 using Xunit;
 
@@ -76,6 +77,16 @@ namespace IntegrationTool.Tests
             Assert.Equal(3, lines.Length);
             Assert.StartsWith("\"WS-01\",\"2026-12-01 09:30:15\",\"threat\",\"Trojan.Agent\",\"file\",\"C:\\Users\\alice\\a, \"\"b\"\".exe\",\"md5a\",\"sha256a\",\"quarantine\",\"ok\",", lines[1]);
             Assert.EndsWith("\"skipped\",\"2026-12-01 09:33:15\"", lines[2]);
+
+            // A cancelled dialog writes nothing and shows no error; a file that can't be written does.
+            var modals = new List<object>();
+            harness.EventAggregator.Subscribe<ModalOpenEvent>(e => modals.Add(e.ViewModel));
+            harness.Dialogs.SaveResult = null;
+            page.ExportCsvCommand.Execute(null);
+            Assert.Empty(modals);
+            harness.Dialogs.SaveResult = Path.Combine(Path.GetTempFileName(), "unwritable.csv");
+            page.ExportCsvCommand.Execute(null);
+            Assert.IsType<ModalErrorViewModel>(modals.Single());
         }
 
         [Fact]

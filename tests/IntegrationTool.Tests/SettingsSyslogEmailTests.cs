@@ -150,6 +150,13 @@ namespace IntegrationTool.Tests
             {
                 Assert.Equal(new[] { "WS-01_20261203140000.csv", "WS-02_20261203140000.csv" }, zip.Entries.Select(x => x.Name).OrderBy(x => x));
             }
+
+            // With no port stored, the send fails and says so, and the zip is still deleted.
+            client.EmailPort = null;
+            email.SendEmailCommand.Execute(null);
+            Harness.WaitUntil(() => email.IsIdle && email.SendMessage != null);
+            Assert.Equal("Something went wrong. Please check the log file.", email.SendMessage);
+            Assert.False(File.Exists(Path.Combine(harness.Reports.ScanReportsFolder, email.Attachment)));
         }
 
         private static IPEndPoint _any = new IPEndPoint(IPAddress.Any, 0);
