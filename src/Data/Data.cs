@@ -440,7 +440,7 @@ namespace Draberia.Data
         public bool CommandsQueued { get; set; }
     }
 
-    public class SessionResourcessData
+    public class SessionResourcesData
     {
         [JsonProperty(PropertyName = "resources")]
         public IList<SessionResourceData> Resources { get; set; }

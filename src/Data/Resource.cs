@@ -15,11 +15,8 @@ namespace Draberia.Data
 		[JsonProperty(PropertyName = "sequence_id")]
 		public int SequenceId { get; set; }
 
-		/// <summary>
-		/// The property name casing stays as declared, and JSON binding uses cloud_request_id.
-		/// </summary>
 		[JsonProperty(PropertyName = "cloud_request_id")]
-		public string CloudRequestid { get; set; }
+		public string CloudRequestId { get; set; }
 
 		[JsonProperty(PropertyName = "queued_command_offline")]
 		public bool QueuedCommandOffline { get; set; }

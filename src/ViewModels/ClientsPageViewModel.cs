@@ -30,7 +30,7 @@ namespace Draberia.ViewModels
         /// Holds only one subscription, so opening a second modal before the first closes
         /// overwrites the token and leaves the earlier handler subscribed.
         /// </summary>
-        private Guid _callbackConfirmation;
+        private Guid _callbackModalCloseEvent;
 
         internal ClientsPageViewModel(IEventAggregator eventAggregator, ISettingsService settingsService)
         {
@@ -64,14 +64,14 @@ namespace Draberia.ViewModels
         private void ExecuteAddCommand()
         {
             // Open modal
-            _callbackConfirmation = _eventAggregator.Subscribe<ModalCloseEvent>(OnModalCloseEvent);
+            _callbackModalCloseEvent = _eventAggregator.Subscribe<ModalCloseEvent>(OnModalCloseEvent);
             _eventAggregator.Publish(new ModalOpenEvent(new ModalAddClientViewModel(_eventAggregator, _settingsService, null)));
         }
 
         private void ExecuteEditCommand(ClientData clientData)
         {
             // Open modal
-            _callbackConfirmation = _eventAggregator.Subscribe<ModalCloseEvent>(OnModalCloseEvent);
+            _callbackModalCloseEvent = _eventAggregator.Subscribe<ModalCloseEvent>(OnModalCloseEvent);
             // Edits the selected client rather than the command argument; the modal gets the same
             // instance, so the change is applied in place.
             _eventAggregator.Publish(new ModalOpenEvent(new ModalAddClientViewModel(_eventAggregator, _settingsService, SelectedClient)));
@@ -80,7 +80,7 @@ namespace Draberia.ViewModels
         private void ExecuteDeleteCommand(ClientData clientData)
         {
             // Open modal
-            _callbackConfirmation = _eventAggregator.Subscribe<ModalCloseEvent>(OnModalCloseEvent);
+            _callbackModalCloseEvent = _eventAggregator.Subscribe<ModalCloseEvent>(OnModalCloseEvent);
             // The message is passed as parts so the client name can be shown on its own.
             _eventAggregator.Publish(new ModalOpenEvent(new ModalConfirmationViewModel(_eventAggregator, "Delete client?", new[] { "Are you sure you want to delete", SelectedClient.ClientName, "client?" }, ConfirmationType.DeleteClient)));
         }
@@ -95,7 +95,7 @@ namespace Draberia.ViewModels
         /// </summary>
         private void OnModalCloseEvent(ModalCloseEvent e)
         {
-            _eventAggregator.Unsubscribe(_callbackConfirmation);
+            _eventAggregator.Unsubscribe(_callbackModalCloseEvent);
 
             // An edited client is already in the list, so only a new one is added; both cases are
             // saved.

@@ -496,7 +496,7 @@ namespace Draberia.ViewModels
                 return;
             }
 
-            var sessions = Post<SessionResourcessData>("/real-time-response/entities/sessions/GET/v1", new IdsData(ids))?.Resources ?? new List<SessionResourceData>();
+            var sessions = Post<SessionResourcesData>("/real-time-response/entities/sessions/GET/v1", new IdsData(ids))?.Resources ?? new List<SessionResourceData>();
             foreach (var session in sessions.Where(x => x.DeletedAt == null && x.CommandsQueued))
             {
                 var resource = resources.FirstOrDefault(x => x.DeviceId == session.DeviceId);
@@ -606,7 +606,7 @@ namespace Draberia.ViewModels
                 }
 
                 var command = RunScript(resource, _scripts["_Scan"], BuildScanCommandLine());
-                resource.CloudRequestId = command?.CloudRequestid;
+                resource.CloudRequestId = command?.CloudRequestId;
                 if (resource.CloudRequestId == null)
                 {
                     Fail(resource, "Could not start the scan.");
@@ -664,7 +664,7 @@ namespace Draberia.ViewModels
 
                 while (true)
                 {
-                    var status = WaitForCommand(resource, RunScript(resource, _scripts["_Status"], $"-RemoveFiles {(_clientData.RemoveMbbrFiles ? 1 : 0)}")?.CloudRequestid);
+                    var status = WaitForCommand(resource, RunScript(resource, _scripts["_Status"], $"-RemoveFiles {(_clientData.RemoveMbbrFiles ? 1 : 0)}")?.CloudRequestId);
                     if (status == null)
                     {
                         return;

@@ -40,7 +40,7 @@ namespace Draberia.ViewModels
         private bool _isModalDisplayed;
         private object _modal;
         private string _searchTerm;
-        private bool _hideNoDetections;
+        private bool _hideNonDetections;
         private bool _isAllChecked;
         private RelayCommand<ReportData> _copyHostNameCommand;
         private ResourceData _lastScannedResourceData;
@@ -158,11 +158,11 @@ namespace Draberia.ViewModels
 
         public bool HideNonDetections
         {
-            get { return _hideNoDetections; }
+            get { return _hideNonDetections; }
 
             set
             {
-                _hideNoDetections = value;
+                _hideNonDetections = value;
                 // Unlike SearchTerm, this raises no property change, so the binding is not told of
                 // the new value.
                 FilterItems();
@@ -267,9 +267,9 @@ namespace Draberia.ViewModels
 
             worker.ProgressChanged += (sender, e) =>
             {
-                if (e.UserState is ReportData threatData)
+                if (e.UserState is ReportData reportData)
                 {
-                    Reports.Add(threatData);
+                    Reports.Add(reportData);
                 }
             };
 
@@ -325,7 +325,7 @@ namespace Draberia.ViewModels
             {
                 // Assigning Filter makes the view run the predicate again on every item; this is
                 // how search and hide changes take effect.
-                view.Filter = new Predicate<object>(FilterPredicate);
+                view.Filter = FilterPredicate;
             }
         }
 
@@ -357,7 +357,7 @@ namespace Draberia.ViewModels
 
                 // This is applied last, so reports with no detections stay hidden even when their
                 // text matches.
-                if (reportData.ScanData.ThreatsDetected == 0 && _hideNoDetections)
+                if (reportData.ScanData.ThreatsDetected == 0 && _hideNonDetections)
                 {
                     show = false;
                 }

@@ -32,7 +32,7 @@ namespace Draberia.ViewModels
         private ClientData _selectedClient;
         private HttpClient _httpClient;
         private Timer _timer;
-        private Guid _callbackConfirmation;
+        private Guid _callbackPageChangedEvent;
         private bool _isIdle = true;
 
         #endregion
@@ -172,7 +172,7 @@ namespace Draberia.ViewModels
                     // and no error is shown.
                     if (accessData.AccessToken?.Length > 0)
                     {
-                        // Save when last jsonDataClientName was used
+                        // Remember the client used last
                         _settingsService.Settings.LastClientName = SelectedClient.ClientName;
                         _settingsService.Save();
 
@@ -216,7 +216,7 @@ namespace Draberia.ViewModels
         {
             // The subscription is dropped when the selection page comes back, so it is active only
             // while managing clients.
-            _callbackConfirmation = _eventAggregator.Subscribe<PageChangedEvent>(OnPageChangedEvent);
+            _callbackPageChangedEvent = _eventAggregator.Subscribe<PageChangedEvent>(OnPageChangedEvent);
             _eventAggregator.Publish(new PageChangedEvent(PageType.Clients));
         }
 
@@ -292,7 +292,7 @@ namespace Draberia.ViewModels
         {
             if (e.PageType == PageType.SelectClient)
             {
-                _eventAggregator.Unsubscribe(_callbackConfirmation);
+                _eventAggregator.Unsubscribe(_callbackPageChangedEvent);
 
                 // Setting the field directly bypasses the setter, which ignores null, so deleting
                 // every client clears the selection.
