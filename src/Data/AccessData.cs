@@ -21,12 +21,12 @@ namespace Draberia.Data
 		[JsonProperty(PropertyName = "errors")]
 		public IList<ErrorData> Errors { get; set; }
 
-		[JsonIgnoreAttribute]
+		[JsonIgnore]
 		public string ClientId { get; set; }
 
-		[JsonIgnoreAttribute]
+		[JsonIgnore]
 		public string ClientName { get; set; }
-		[JsonIgnoreAttribute]
+		[JsonIgnore]
 		public string BaseUrl { get; set; }
 	}
 }

@@ -3,8 +3,6 @@ using Draberia.ViewModels;
 using Microsoft.Win32;
 using System;
 using System.Windows;
-using Application = System.Windows.Application;
-using Window = System.Windows.Window;
 
 
 namespace Draberia.Services

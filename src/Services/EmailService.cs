@@ -39,7 +39,7 @@ namespace Draberia.Services
         {
             // This is a process-wide setting, so it replaces the certificate check for every HTTPS
             // and SMTP connection in the application, not only this send.
-            ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)RemoteServerCertificateValidationCallback;
+            ServicePointManager.ServerCertificateValidationCallback = RemoteServerCertificateValidationCallback;
 
             bool result = true;
 
@@ -76,9 +76,7 @@ namespace Draberia.Services
                 if (filePath != null && System.IO.File.Exists(filePath))
                 {
                     // The attachment is always labelled as zip, whatever the file holds.
-                    Attachment faAttch1 = new Attachment(filePath, "application/zip");
-
-                    message.Attachments.Add(faAttch1);
+                    message.Attachments.Add(new Attachment(filePath, "application/zip"));
                 }
                 
                 // Timeout is in milliseconds; it applies to the synchronous Send call.

@@ -173,7 +173,7 @@ namespace Draberia.ViewModels
 
         private bool CanExecuteOkCommand()
         {
-            return _isValidClientName & _isValidClientId && _isValidSecret;
+            return _isValidClientName && _isValidClientId && _isValidSecret;
         }
 
         private void ExecuteOkCommand()

@@ -668,7 +668,7 @@ namespace Draberia.ViewModels
 				var protocol = (Protocol)Enum.Parse(typeof(Protocol), SyslogProtocol);
 
 				_clientData.SyslogServer = SyslogServer;
-				_clientData.SyslogPort = int.Parse(SyslogPort);
+				_clientData.SyslogPort = port;
 				_clientData.SyslogProtocol = protocol;
 
 				try

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using Storyboard = System.Windows.Media.Animation.Storyboard;
 
 namespace Draberia.Views
 {
